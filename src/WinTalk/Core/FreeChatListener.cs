@@ -158,7 +158,15 @@ namespace FreeChatSocket
 			//创建一个新的Socket用于与数据发送端进行交互
 			Socket newSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			//等待连接
-			newSocket = oldSocket.EndAccept( sockConnection );
+			try
+			{
+				newSocket = oldSocket.EndAccept( sockConnection );
+			}
+			catch( ObjectDisposedException )
+			{
+				//Listener已被摧毁
+				return;
+			}
 
 			int iReciveCount = 0;
 			bool bFirstTimeReceive = true;
@@ -221,7 +229,15 @@ namespace FreeChatSocket
 				//把信号量的状态设置为没有发生
 				mrListener.Reset();
 				//开始侦听连接请求,指定处理传入的连接请求的回调方法 和可能存储和连接相关的状态信息和其他信息的实例
-				sockListener.BeginAccept(new AsyncCallback( AsyncAcceptProc), sockListener );
+				try
+				{
+					sockListener.BeginAccept(new AsyncCallback( AsyncAcceptProc), sockListener );
+				}
+				catch( ObjectDisposedException )
+				{
+					//Listener已被摧毁
+					return;
+				}
 				//阻塞线程，直到AsyncAcceptProc异步函数返回
 				mrListener.WaitOne();
 			}
