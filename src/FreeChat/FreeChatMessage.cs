@@ -129,7 +129,8 @@ namespace FreeChat
 			byte[] bytTypeField = new byte[iByteLengthOfMessageType];
 			Array.Copy(PackedMessage, 0, bytTypeField, 0, iByteLengthOfMessageType);
 			string strType = UTF8Encoding.UTF8.GetString(bytTypeField);
-			int iType = Convert.ToInt32(strType);
+			int iType = ToNumber(strType);
+			if(iType < 0) return -1;
 			this.iType=iType;
 
 			switch(iType)
@@ -139,7 +140,7 @@ namespace FreeChat
 					if(PackedMessage.Length < iByteLengthOfMessageType + iByteLengthOfRemoteName) return -1;
 					byte[] bytRemoteName2 = new byte[iByteLengthOfRemoteName];
 					Array.Copy(PackedMessage, iByteLengthOfMessageType, bytRemoteName2, 0, iByteLengthOfRemoteName);
-					string strRemoteName2 = UTF8Encoding.UTF8.GetString(bytRemoteName2);
+					string strRemoteName2 = UTF8Encoding.UTF8.GetString(bytRemoteName2).TrimEnd('\0');
 					this.strRemoteName = strRemoteName2;
 					break;
 					// text message
@@ -147,21 +148,36 @@ namespace FreeChat
 					if(PackedMessage.Length < iByteLengthOfMessageType + iByteLengthOfRemoteName + iByteLengthOfMessageLength) return -1;
 					byte[] bytRemoteName = new byte[iByteLengthOfRemoteName];
 					Array.Copy(PackedMessage, iByteLengthOfMessageType, bytRemoteName, 0, iByteLengthOfRemoteName);
-					string strRemoteName = UTF8Encoding.UTF8.GetString(bytRemoteName);
+					string strRemoteName = UTF8Encoding.UTF8.GetString(bytRemoteName).TrimEnd('\0');
 					this.strRemoteName = strRemoteName;
 
 					// extract message length
 					byte[] bytLengthField = new byte[iByteLengthOfMessageLength];
 					Array.Copy(PackedMessage, iByteLengthOfMessageType + iByteLengthOfRemoteName, bytLengthField, 0, iByteLengthOfMessageLength);
 					string strLengthField = UTF8Encoding.UTF8.GetString(bytLengthField);
-					int iParsedLength = Convert.ToInt32(strLengthField);
-					if(iParsedLength < 0 || iParsedLength > PackedMessage.Length - (iByteLengthOfMessageType + iByteLengthOfRemoteName + iByteLengthOfMessageLength)) return -1;
+					int iParsedLength = ToNumber(strLengthField);
+					if(iParsedLength < 0) return -1;
 					this.iMessageLength = iParsedLength;
 					break;
 				default:
 					return -1;
 			}
 			return 0;
+		}
+		/// <summary>
+		/// Read a number field of the packed message
+		/// </summary>
+		/// <returns>The number; -1 if the field holds none</returns>
+		private static int ToNumber(string strField)
+		{
+			try
+			{
+				return Convert.ToInt32(strField);
+			}
+			catch(Exception)
+			{
+				return -1;
+			}
 		}
 		/// <summary>
 		/// Get the real embedded message
