@@ -188,7 +188,7 @@ namespace FreeChat
 			string strRecordTime = dt.ToString("yyyy-MM-dd");
 			string strRecordDetail = dt.ToString("yyyy-MM-dd:HH:mm:ff");
 			//判断是否需要另开新文件来记录
-			StreamWriter w = new StreamWriter((strRecordPath +  "\\" + strRecordTime + ".txt"),true,Encoding.UTF8);
+			StreamWriter w = new StreamWriter(Path.Combine(strRecordPath, strRecordTime + ".txt"),true,Encoding.UTF8);
 			//写必要的信息
 			w.WriteLine("RecordTime:" + strRecordDetail);
 			w.WriteLine("------------------------------------------------------------------");
