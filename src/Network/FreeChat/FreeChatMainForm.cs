@@ -462,8 +462,8 @@ namespace FreeChat
 
 		private void menuItemRecordPath_Click(object sender, System.EventArgs e)
 		{
-			folderBrowserDialogRecord.ShowDialog();
-			strRecordPath = folderBrowserDialogRecord.SelectedPath;
+			if(folderBrowserDialogRecord.ShowDialog() == DialogResult.OK)
+				strRecordPath = folderBrowserDialogRecord.SelectedPath;
 		}
 
 		private void RtxtMessageInfo_LinkClicked(object sender, System.Windows.Forms.LinkClickedEventArgs e)
