@@ -144,7 +144,7 @@ namespace FreeChat
 			// 
 			this.BtSend.Location = new System.Drawing.Point(8, 224);
 			this.BtSend.Name = "BtSend";
-			this.BtSend.Size = new System.Drawing.Size(50, 19);
+			this.BtSend.Size = new System.Drawing.Size(50, 22);
 			this.BtSend.TabIndex = 4;
 			this.BtSend.Text = "Send";
 			this.BtSend.Click += new System.EventHandler(this.BtSend_Click);
@@ -153,7 +153,7 @@ namespace FreeChat
 			// 
 			this.buttonEixt.Location = new System.Drawing.Point(64, 224);
 			this.buttonEixt.Name = "buttonEixt";
-			this.buttonEixt.Size = new System.Drawing.Size(50, 19);
+			this.buttonEixt.Size = new System.Drawing.Size(50, 22);
 			this.buttonEixt.TabIndex = 5;
 			this.buttonEixt.Text = "Exit";
 			this.buttonEixt.Click += new System.EventHandler(this.buttonEixt_Click);

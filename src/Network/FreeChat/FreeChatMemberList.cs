@@ -81,7 +81,7 @@ namespace FreeChat
 			// 
 			this.buttonSave.Location = new System.Drawing.Point(8, 208);
 			this.buttonSave.Name = "buttonSave";
-			this.buttonSave.Size = new System.Drawing.Size(50, 20);
+			this.buttonSave.Size = new System.Drawing.Size(50, 22);
 			this.buttonSave.TabIndex = 1;
 			this.buttonSave.Text = "Save";
 			this.buttonSave.Click += new System.EventHandler(this.buttonSave_Click);
@@ -90,7 +90,7 @@ namespace FreeChat
 			// 
 			this.buttonReFreash.Location = new System.Drawing.Point(64, 208);
 			this.buttonReFreash.Name = "buttonReFreash";
-			this.buttonReFreash.Size = new System.Drawing.Size(72, 20);
+			this.buttonReFreash.Size = new System.Drawing.Size(72, 22);
 			this.buttonReFreash.TabIndex = 2;
 			this.buttonReFreash.Text = "Refreash";
 			this.buttonReFreash.Click += new System.EventHandler(this.buttonReFreash_Click);
@@ -99,7 +99,7 @@ namespace FreeChat
 			// 
 			this.buttonExit.Location = new System.Drawing.Point(144, 208);
 			this.buttonExit.Name = "buttonExit";
-			this.buttonExit.Size = new System.Drawing.Size(50, 20);
+			this.buttonExit.Size = new System.Drawing.Size(50, 22);
 			this.buttonExit.TabIndex = 3;
 			this.buttonExit.Text = "Exit";
 			this.buttonExit.Click += new System.EventHandler(this.buttonExit_Click);
@@ -108,7 +108,7 @@ namespace FreeChat
 			// 
 			this.labelState.Location = new System.Drawing.Point(8, 6);
 			this.labelState.Name = "labelState";
-			this.labelState.Size = new System.Drawing.Size(272, 12);
+			this.labelState.Size = new System.Drawing.Size(272, 16);
 			this.labelState.TabIndex = 4;
 			// 
 			// FreeChatMemberList
