@@ -293,6 +293,11 @@ namespace FreeChat
 		/// </summary>
 		private void ShowMessage(FreeChatMessage Msg)
 		{
+			if(InvokeRequired)
+			{
+				Invoke(new FreeChatListener.MessageProc(ShowMessage), new object[]{Msg});
+				return;
+			}
 			switch(Msg.Type)
 			{
 				case  0 :
@@ -335,7 +340,7 @@ namespace FreeChat
 			{
 				FreeChatMessage Msg = new FreeChatMessage();
 				Msg.Message = RtxtSend.Text;
-				RtxtSend.Clear();
+				Invoke(new MethodInvoker(RtxtSend.Clear));
 				Msg.Pack(1,TxtTargetMember.Text);
 				FreeChatSender Sender =new FreeChatSender();
 				Sender.Port = Convert.ToInt32(LoadConfigByName(ConfigIndex.ListenerPort));
@@ -351,6 +356,11 @@ namespace FreeChat
 		/// </summary>
 		private void SendFailed(FreeChatMessage Msg)
 		{
+			if(InvokeRequired)
+			{
+				Invoke(new FreeChatSender.SendProc(SendFailed), new object[]{Msg});
+				return;
+			}
 			RtxtMessageInfo.AppendText("The Message:\n\"");
 			RtxtMessageInfo.AppendText(Msg.Message);
 			RtxtMessageInfo.AppendText("\"\nTo ");
@@ -369,6 +379,11 @@ namespace FreeChat
 		/// </summary>
 		private void SendFinished(FreeChatMessage Msg)
 		{
+			if(InvokeRequired)
+			{
+				Invoke(new FreeChatSender.SendProc(SendFinished), new object[]{Msg});
+				return;
+			}
 			RtxtMessageInfo.AppendText(Dns.GetHostName());
 			RtxtMessageInfo.AppendText(":");
 			RtxtMessageInfo.AppendText ("\n");
