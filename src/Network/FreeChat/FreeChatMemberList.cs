@@ -161,15 +161,26 @@ namespace FreeChat
 			int iLocalIndex =iMemberIndex;
 			mrMemberList.Set();
 			FreeChatSender Sender =new FreeChatSender();
+			Sender.Port = Convert.ToInt32(LoadConfigByName(ConfigIndex.ListenerPort));
 			Sender.SendOK	+=new FreeChatSender.SendProc(TestConnectSuccess);
 			Sender.SendError+=new FreeChatSender.SendProc(TestConnectError);
 			FreeChatMessage	Msg=new FreeChatMessage();
 			Msg.Pack(0,dtMemberList.Rows[iLocalIndex]["Address"].ToString());
 			if(Sender.Send(Msg) == -1 )
-					dtMemberList.Rows[iLocalIndex]["State"] = "Unknown";
+					Invoke(new StateProc(SetState), new object[]{iLocalIndex, "Unknown"});
 			else
-					dtMemberList.Rows[iLocalIndex]["State"] = "Online";
+					Invoke(new StateProc(SetState), new object[]{iLocalIndex, "Online"});
 			Sender.Destroy();
+		}
+
+		private delegate void StateProc(int iLocalIndex, string strState);
+		/// <summary>
+		/// show the tested state of one member in the grid
+		/// </summary>
+		private void SetState(int iLocalIndex, string strState)
+		{
+			dtMemberList.Rows[iLocalIndex]["State"] = strState;
+			dataGridMemberList.Invalidate();
 			if(iLocalIndex == dtMemberList.Rows.Count-1)
 				ShowState("test connection finised...");
 		}
