@@ -15,7 +15,6 @@ namespace FreeChat
 	public class FreeChatMainForm : FreeChatBaseForm
 	{
 		private FreeChatListener Listener;
-		private Thread thMemberList;
 		private static bool IsAutoSave=false,IsMemberListShowed=false;
 		private ComboBox comboBoxMemberList;
 		private TextBox TxtTargetMember;
@@ -55,8 +54,6 @@ namespace FreeChat
 			if( disposing )
 			{
 				Listener.Destroy();
-				if(thMemberList!=null)
-					thMemberList.Abort();
 				if(components != null)
 				{
 					components.Dispose();
@@ -458,9 +455,7 @@ namespace FreeChat
 		{
 			if(!IsMemberListShowed)
 			{
-				thMemberList = new Thread(new ThreadStart(MemberListProc));
-				thMemberList.Priority = ThreadPriority.Lowest;
-				thMemberList.Start();
+				MemberListProc();
 				IsMemberListShowed = true;
 			}
 		}
@@ -468,7 +463,7 @@ namespace FreeChat
 		{
 			FreeChatMemberList manager = new FreeChatMemberList();
 			manager.OnDestroy +=new FreeChatMemberList.MemberListDestroy(DestroyMemberList);
-			Application.Run(manager);
+			manager.Show();
 		}
 		private void DestroyMemberList()
 		{
