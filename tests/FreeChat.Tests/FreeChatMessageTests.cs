@@ -1,0 +1,70 @@
+using System;
+using System.Text;
+using FreeChat;
+using Xunit;
+
+namespace FreeChat.Tests
+{
+	/// <summary>
+	/// The packet format of FreeChatMessage
+	/// </summary>
+	public class FreeChatMessageTests
+	{
+		private static FreeChatMessage Received(byte[] btPacket)
+		{
+			FreeChatMessage Msg = new FreeChatMessage();
+			Msg.PackedMessage = btPacket;
+			return Msg;
+		}
+
+		private static byte[] PackedText(string strText)
+		{
+			FreeChatMessage Msg = new FreeChatMessage();
+			Msg.Message = strText;
+			Assert.Equal(Msg.Pack((int)FreeChatMessage.MessageType.TextMessage, "peer"), Msg.PackedMessage.Length);
+			return Msg.PackedMessage;
+		}
+
+		[Fact]
+		public void PackedTextComesBackWhole()
+		{
+			FreeChatMessage Msg = Received(PackedText("hello, 你好"));
+			Assert.Equal(0, Msg.GetSubInfo());
+			Assert.Equal((int)FreeChatMessage.MessageType.TextMessage, Msg.Type);
+			Assert.Equal("peer", Msg.RemoteName);
+			Assert.Equal(0, Msg.GetRealMessage());
+			Assert.Equal("hello, 你好", Msg.Message);
+		}
+
+		[Fact]
+		public void FirstChunkGivesTheWholeLengthButNoMessage()
+		{
+			byte[] btPacket = PackedText(new string('x', 500) + Guid.NewGuid());
+			byte[] btChunk = new byte[40];
+			Array.Copy(btPacket, btChunk, btChunk.Length);
+			FreeChatMessage Msg = Received(btChunk);
+			Assert.Equal(0, Msg.GetSubInfo());
+			Assert.Equal(btPacket.Length - 32, Msg.MessageLength);
+			Assert.Equal(-1, Msg.GetRealMessage());
+		}
+
+		[Fact]
+		public void MalformedPacketsAreRefused()
+		{
+			// a connection test reaches the listener as a buffer of no bytes
+			FreeChatMessage Msg = Received(new byte[1024]);
+			Assert.Equal(-1, Msg.GetSubInfo());
+			Assert.Equal((int)FreeChatMessage.MessageType.ConnectionTester, Msg.Type);
+
+			Assert.Equal(-1, Received(Encoding.UTF8.GetBytes("7\0")).GetSubInfo());
+			Assert.Equal(-1, Received(Encoding.UTF8.GetBytes("1\0peer")).GetSubInfo());
+			foreach(string strLength in new string[]{"-5", "ab"})
+			{
+				byte[] btPacket = PackedText("hello");
+				Array.Clear(btPacket, 22, 10);
+				Encoding.UTF8.GetBytes(strLength).CopyTo(btPacket, 22);
+				Assert.Equal(-1, Received(btPacket).GetSubInfo());
+			}
+		}
+	}
+}
