@@ -324,21 +324,32 @@ namespace FreeChat
 			thSend.Priority = ThreadPriority.Lowest;
 			thSend.Start();
 		}
+		private delegate string TextProc(Control ctlText);
+		private delegate DialogResult ShowProc(string strText);
+		/// <summary>
+		/// read the text of a control on the window's own thread
+		/// </summary>
+		private string GetText(Control ctlText)
+		{
+			return ctlText.Text;
+		}
 		/// <summary>
 		/// send the message to target
 		/// </summary>
 		private void SendProc()
 		{
-			if(TxtTargetMember.Text=="")
-				MessageBox.Show("Please Input or Select Target Address");
-			else if(RtxtSend.Text=="")
-				MessageBox.Show("Please Input Message");
+			string strTarget = (string)Invoke(new TextProc(GetText), new object[]{TxtTargetMember});
+			string strMessage = (string)Invoke(new TextProc(GetText), new object[]{RtxtSend});
+			if(strTarget=="")
+				Invoke(new ShowProc(MessageBox.Show), new object[]{"Please Input or Select Target Address"});
+			else if(strMessage=="")
+				Invoke(new ShowProc(MessageBox.Show), new object[]{"Please Input Message"});
 			else 
 			{
 				FreeChatMessage Msg = new FreeChatMessage();
-				Msg.Message = RtxtSend.Text;
+				Msg.Message = strMessage;
 				Invoke(new MethodInvoker(RtxtSend.Clear));
-				Msg.Pack(1,TxtTargetMember.Text);
+				Msg.Pack(1,strTarget);
 				FreeChatSender Sender =new FreeChatSender();
 				Sender.Port = Convert.ToInt32(LoadConfigByName(ConfigIndex.ListenerPort));
 				Sender.SendOK+=new FreeChatSender.SendProc(SendFinished);
