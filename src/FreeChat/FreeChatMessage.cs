@@ -80,7 +80,7 @@ namespace FreeChat
 					// set remote name field
 					byte[] btRemoteName = UTF8Encoding.UTF8.GetBytes(RemoteName);
 					byte[] bytRemoteName = new byte[iByteLengthOfRemoteName];
-					Array.Copy(btRemoteName, 0, bytRemoteName, 0, btRemoteName.Length);
+					Array.Copy(btRemoteName, 0, bytRemoteName, 0, Math.Min(btRemoteName.Length, iByteLengthOfRemoteName));
 
 					// make the header
 					byte[] bytHeader = new byte[iByteLengthOfMessageType + iByteLengthOfMessageLength + iByteLengthOfRemoteName + iLen];
@@ -102,7 +102,7 @@ namespace FreeChat
 					// set remote name field
 					byte[] btRemoteName2 = UTF8Encoding.UTF8.GetBytes(RemoteName);
 					byte[] bytRemoteName2 = new byte[iByteLengthOfRemoteName];
-					Array.Copy(btRemoteName2, 0, bytRemoteName2, 0, btRemoteName2.Length);
+					Array.Copy(btRemoteName2, 0, bytRemoteName2, 0, Math.Min(btRemoteName2.Length, iByteLengthOfRemoteName));
 
 					// make the header
 					byte[] bytHeader2 = new byte[iByteLengthOfMessageType + iByteLengthOfRemoteName];

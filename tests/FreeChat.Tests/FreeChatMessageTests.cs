@@ -65,6 +65,30 @@ namespace FreeChat.Tests
 				Encoding.UTF8.GetBytes(strLength).CopyTo(btPacket, 22);
 				Assert.Equal(-1, Received(btPacket).GetSubInfo());
 			}
+
+			// a compressed text cut short, its length field telling what is left, gives no text
+			byte[] btCut = new byte[42];
+			Array.Copy(PackedText(new string('x', 500) + Guid.NewGuid()), btCut, btCut.Length);
+			Array.Clear(btCut, 22, 10);
+			Encoding.UTF8.GetBytes("10").CopyTo(btCut, 22);
+			Msg = Received(btCut);
+			Assert.Equal(0, Msg.GetSubInfo());
+			Msg.GetRealMessage();
+			Assert.Equal("", Msg.Message);
+		}
+
+		[Fact]
+		public void RemoteNameLongerThanItsFieldIsCut()
+		{
+			foreach(FreeChatMessage.MessageType Type in new FreeChatMessage.MessageType[]{FreeChatMessage.MessageType.TextMessage, FreeChatMessage.MessageType.ConnectionTester})
+			{
+				FreeChatMessage Msg = new FreeChatMessage();
+				Msg.Message = "hello";
+				Assert.True(Msg.Pack((int)Type, "一二三四五六七") > 0);
+				FreeChatMessage msgReceived = Received(Msg.PackedMessage);
+				Assert.Equal(0, msgReceived.GetSubInfo());
+				Assert.StartsWith("一二三四五六", msgReceived.RemoteName);
+			}
 		}
 	}
 }

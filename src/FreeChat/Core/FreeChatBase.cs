@@ -58,6 +58,12 @@ namespace FreeChat
 				while (!DeCompr.IsFinished)
 				{
 					int Size = DeCompr.Inflate(Buffer);
+					//压缩数据不完整，无法解压完
+					if (Size == 0 && !DeCompr.IsFinished)
+					{
+						ms.Close();
+						return new byte[0];
+					}
 					ms.Write(Buffer, 0, Size);
 				}
 			}
