@@ -92,7 +92,8 @@ namespace FreeChatSocket
 			catch(Exception)
 			{
 				// invoke failure event
-				sendErrorHandlers(Msg);
+				if(sendErrorHandlers != null)
+					sendErrorHandlers(Msg);
 				return -1;
 			}
 			
@@ -103,7 +104,8 @@ namespace FreeChatSocket
 			catch(Exception)
 			{
 				// invoke failure event
-				sendErrorHandlers(Msg);
+				if(sendErrorHandlers != null)
+					sendErrorHandlers(Msg);
 				return -1;
 			}
 			switch(Msg.Type)
@@ -114,12 +116,14 @@ namespace FreeChatSocket
 					sockTarget.Send(Msg.PackedMessage, 0, Msg.PackedMessage.Length, 0);
 
 					// invoke success event
-					sendOKHandlers(Msg);
+					if(sendOKHandlers != null)
+						sendOKHandlers(Msg);
 
 					return Msg.PackedMessage.Length;
 				case (int) FreeChatMessage.MessageType.ConnectionTester:
 					// invoke success event
-					sendOKHandlers(Msg);
+					if(sendOKHandlers != null)
+						sendOKHandlers(Msg);
 					return 0;
 				default:
 					return -1;

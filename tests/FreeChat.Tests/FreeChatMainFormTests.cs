@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -12,7 +13,7 @@ namespace FreeChat.Tests
 {
 	/// <summary>
 	/// FreeChat started as its Main starts it, on a thread of its own, in a folder that holds
-	/// the shipped FreeChat.config and a MemberList.config of this machine and an address where nothing listens
+	/// the shipped FreeChat.config and a MemberList.config of this machine, an address where nothing listens and this machine again
 	/// </summary>
 	public class FreeChatWindow : IDisposable
 	{
@@ -21,14 +22,24 @@ namespace FreeChat.Tests
 		private Thread thWindow;
 		private ManualResetEvent mrLoaded = new ManualResetEvent(false);
 
-		public FreeChatWindow()
+		/// <summary>
+		/// a new folder that holds the shipped FreeChat.config
+		/// </summary>
+		public static string NewFolder()
 		{
 			string strFolder = Path.Combine(Path.GetTempPath(), "FreeChat.Tests." + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(strFolder);
 			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FreeChat.config"), Path.Combine(strFolder, "FreeChat.config"));
+			return strFolder;
+		}
+
+		public FreeChatWindow()
+		{
+			string strFolder = NewFolder();
 			File.WriteAllText(Path.Combine(strFolder, "MemberList.config"), "<FreeChatRoot><Memebers>" +
 				"<Member MemberName=\"me\" State=\"\" Address=\"" + Dns.GetHostName() + "\"></Member>" +
 				"<Member MemberName=\"nobody\" State=\"\" Address=\"127.0.0.2\"></Member>" +
+				"<Member MemberName=\"me again\" State=\"\" Address=\"" + Dns.GetHostName() + "\"></Member>" +
 				"</Memebers></FreeChatRoot>");
 			Environment.CurrentDirectory = strFolder;
 			XmlDocument doc = new XmlDocument();
@@ -187,6 +198,39 @@ namespace FreeChat.Tests
 			Assert.True(FreeChatWindow.WaitFor(delegate { return frmMemberList.IsDisposed; }));
 			Click(Form, Form.Menu.MenuItems[1].MenuItems[2].PerformClick);
 			Assert.NotSame(frmMemberList, MemberList());
+		}
+
+		[Fact]
+		public void ClosingTheMemberListDuringASlowTestLeavesFreeChatRunning()
+		{
+			// a listener at the address of "nobody", not the last member, holds its test with a full queue
+			Socket sockSlow = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			sockSlow.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), fcWindow.iPort));
+			sockSlow.Listen(0);
+			Socket sockQueued = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			sockQueued.Connect(sockSlow.LocalEndPoint);
+
+			Click(Form, Form.Menu.MenuItems[1].MenuItems[2].PerformClick);
+			Form frmMemberList = MemberList();
+			DataTable dtMembers = (DataTable)((DataGrid)frmMemberList.Controls["dataGridMemberList"]).DataSource;
+			Assert.Null(FreeChatListenerTests.Unhandled(delegate
+			{
+				Click(frmMemberList, delegate
+				{
+					dtMembers.Rows[1]["State"] = "";
+					((Button)frmMemberList.Controls["buttonReFreash"]).PerformClick();
+				});
+				Thread.Sleep(500);
+				Assert.Equal("", dtMembers.Rows[1]["State"]);
+				frmMemberList.BeginInvoke(new MethodInvoker(((Button)frmMemberList.Controls["buttonExit"]).PerformClick));
+				Assert.True(FreeChatWindow.WaitFor(delegate { return frmMemberList.IsDisposed; }));
+
+				// the held connect now fails
+				sockSlow.Close();
+				sockQueued.Close();
+				Thread.Sleep(4000);
+			}));
+			Receive("still running " + Guid.NewGuid());
 		}
 	}
 }

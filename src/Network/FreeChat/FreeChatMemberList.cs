@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Collections;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Threading;
@@ -13,6 +14,7 @@ namespace FreeChat
 	{
 		private int iMemberIndex =0;
 		private Thread thReFreash;
+		private ArrayList alReFreash = new ArrayList();
 		static ManualResetEvent mrMemberList  = new ManualResetEvent(false);
 		public delegate void MemberListDestroy();
 		public event MemberListDestroy OnDestroy;
@@ -41,8 +43,8 @@ namespace FreeChat
 		{
 			if( disposing )
 			{
-				if(thReFreash != null)
-					thReFreash.Abort();
+				foreach(Thread thProbe in alReFreash)
+					thProbe.Abort();
 				if(components != null)
 				{
 					components.Dispose();
@@ -195,6 +197,7 @@ namespace FreeChat
 				thReFreash = new Thread(new ThreadStart(ReFreash_Proc));
 				thReFreash.Priority = ThreadPriority.Lowest;
 				thReFreash.Start();
+				alReFreash.Add(thReFreash);
 				mrMemberList.WaitOne();
 			}
 		}

@@ -43,11 +43,6 @@ namespace FreeChatSocket
 		private Thread thListenerThread;
 
 		/// <summary>
-		/// 缓存的MemeoryStrem
-		/// </summary>
-		private MemoryStream msMessageBuffer;
-
-		/// <summary>
 		/// ManualResetEvent,当创建的异步Accept回调被执行后，创建下一个Accpet
 		/// ListenerProc被执行之后通知
 		/// </summary>
@@ -171,7 +166,7 @@ namespace FreeChatSocket
 			int iReciveCount = 0;
 			bool bFirstTimeReceive = true;
 			//初始化数据包的MemoryStream
-			msMessageBuffer = new System.IO.MemoryStream();
+			MemoryStream msMessageBuffer = new System.IO.MemoryStream();
 			//要读取的总数据量
 			int iTotalPkgSize = 0;
 			do
@@ -179,7 +174,17 @@ namespace FreeChatSocket
 				//创建缓冲
 				byte[] byteBuffer2 = new byte[iLoopMaxSize];
 				//读取数据
-				int iLoopRecvCount = newSocket.Receive( byteBuffer2, 0, iLoopMaxSize, SocketFlags.None );
+				int iLoopRecvCount;
+				try
+				{
+					iLoopRecvCount = newSocket.Receive( byteBuffer2, 0, iLoopMaxSize, SocketFlags.None );
+				}
+				catch( SocketException )
+				{
+					//发送端重置了连接
+					newSocket.Close();
+					return;
+				}
 				//如果是第一次循环，需要把读取的数据包放在packedMessage里
 				if( bFirstTimeReceive )
 				{
@@ -194,6 +199,7 @@ namespace FreeChatSocket
 					//如果数据包的大小小于iLoopMaxSize，那么可以返回了
 					if( iTotalPkgSize <= iLoopMaxSize )
 					{
+						newSocket.Close();
 						GetMessage( pkgRecv );
 						return;
 					}
@@ -207,12 +213,19 @@ namespace FreeChatSocket
 				}
 				else
 				{
+					//发送端在发完之前关闭了连接
+					if( iLoopRecvCount == 0 )
+					{
+						newSocket.Close();
+						return;
+					}
 					msMessageBuffer.Write( byteBuffer2, 0, iLoopRecvCount );
 					iReciveCount += iLoopRecvCount;
 				}
 			}while( iReciveCount < iTotalPkgSize );
 
 			pkgRecv.PackedMessage = msMessageBuffer.ToArray();
+			newSocket.Close();
 
 			//激发GetMessage事件
 			GetMessage( pkgRecv );
