@@ -218,7 +218,7 @@ namespace FreeChat
 		/// 从Xml文件中读入字段，生成DataTable
 		/// </summary>
 		/// <returns>生成是否成功</returns>
-		protected int LoadCofig()
+		protected int LoadConfig()
 		{
 			//初始化配置文件
 			InitConfigFile();

@@ -21,7 +21,7 @@ namespace FreeChat
 		private RichTextBox RtxtMessageInfo;
 		private RichTextBox RtxtSend;
 		private Button BtSend;
-		private Button buttonEixt;
+		private Button buttonExit;
 		private System.Windows.Forms.MainMenu mainMenuFreeChat;
 		private System.Windows.Forms.MenuItem menuItemAtSOFF;
 		private System.Windows.Forms.MenuItem menuItemAtSON;
@@ -76,7 +76,7 @@ namespace FreeChat
 			this.RtxtMessageInfo = new System.Windows.Forms.RichTextBox();
 			this.RtxtSend = new System.Windows.Forms.RichTextBox();
 			this.BtSend = new System.Windows.Forms.Button();
-			this.buttonEixt = new System.Windows.Forms.Button();
+			this.buttonExit = new System.Windows.Forms.Button();
 			this.mainMenuFreeChat = new System.Windows.Forms.MainMenu();
 			this.menuItemRecord = new System.Windows.Forms.MenuItem();
 			this.menuItemAtS = new System.Windows.Forms.MenuItem();
@@ -146,14 +146,14 @@ namespace FreeChat
 			this.BtSend.Text = "Send";
 			this.BtSend.Click += new System.EventHandler(this.BtSend_Click);
 			// 
-			// buttonEixt
+			// buttonExit
 			// 
-			this.buttonEixt.Location = new System.Drawing.Point(64, 224);
-			this.buttonEixt.Name = "buttonEixt";
-			this.buttonEixt.Size = new System.Drawing.Size(50, 22);
-			this.buttonEixt.TabIndex = 5;
-			this.buttonEixt.Text = "Exit";
-			this.buttonEixt.Click += new System.EventHandler(this.buttonEixt_Click);
+			this.buttonExit.Location = new System.Drawing.Point(64, 224);
+			this.buttonExit.Name = "buttonExit";
+			this.buttonExit.Size = new System.Drawing.Size(50, 22);
+			this.buttonExit.TabIndex = 5;
+			this.buttonExit.Text = "Exit";
+			this.buttonExit.Click += new System.EventHandler(this.buttonExit_Click);
 			// 
 			// mainMenuFreeChat
 			// 
@@ -227,7 +227,7 @@ namespace FreeChat
 			// 
 			this.AutoScaleBaseSize = new System.Drawing.Size(6, 14);
 			this.ClientSize = new System.Drawing.Size(287, 265);
-			this.Controls.Add(this.buttonEixt);
+			this.Controls.Add(this.buttonExit);
 			this.Controls.Add(this.BtSend);
 			this.Controls.Add(this.RtxtSend);
 			this.Controls.Add(this.RtxtMessageInfo);
@@ -269,7 +269,7 @@ namespace FreeChat
 		{
 			LoadMember();
 			BindMemberList();
-			LoadCofig();
+			LoadConfig();
 			Listener=new FreeChatListener();
 			Listener.BackLog=Convert.ToInt32(LoadConfigByName(ConfigIndex.BackLog));
 			Listener.Port	=Convert.ToInt32(LoadConfigByName(ConfigIndex.ListenerPort));
@@ -407,7 +407,7 @@ namespace FreeChat
 		{
 			Send();
 		}
-		private void buttonEixt_Click(object sender, System.EventArgs e)
+		private void buttonExit_Click(object sender, System.EventArgs e)
 		{
 			Dispose();
 		}

@@ -13,14 +13,14 @@ namespace FreeChat
 	public class FreeChatMemberList : FreeChatBaseForm
 	{
 		private int iMemberIndex =0;
-		private Thread thReFreash;
-		private ArrayList alReFreash = new ArrayList();
+		private Thread thRefresh;
+		private ArrayList alRefresh = new ArrayList();
 		static ManualResetEvent mrMemberList  = new ManualResetEvent(false);
 		public delegate void MemberListDestroy();
 		public event MemberListDestroy OnDestroy;
 		private System.Windows.Forms.DataGrid dataGridMemberList;
 		private System.Windows.Forms.Button buttonSave;
-		private System.Windows.Forms.Button buttonReFreash;
+		private System.Windows.Forms.Button buttonRefresh;
 		private System.Windows.Forms.Button buttonExit;
 		private System.Windows.Forms.Label labelState;
 		/// <summary>
@@ -43,7 +43,7 @@ namespace FreeChat
 		{
 			if( disposing )
 			{
-				foreach(Thread thProbe in alReFreash)
+				foreach(Thread thProbe in alRefresh)
 					thProbe.Abort();
 				if(components != null)
 				{
@@ -64,7 +64,7 @@ namespace FreeChat
 			System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(FreeChatMemberList));
 			this.dataGridMemberList = new System.Windows.Forms.DataGrid();
 			this.buttonSave = new System.Windows.Forms.Button();
-			this.buttonReFreash = new System.Windows.Forms.Button();
+			this.buttonRefresh = new System.Windows.Forms.Button();
 			this.buttonExit = new System.Windows.Forms.Button();
 			this.labelState = new System.Windows.Forms.Label();
 			((System.ComponentModel.ISupportInitialize)(this.dataGridMemberList)).BeginInit();
@@ -88,14 +88,14 @@ namespace FreeChat
 			this.buttonSave.Text = "Save";
 			this.buttonSave.Click += new System.EventHandler(this.buttonSave_Click);
 			// 
-			// buttonReFreash
+			// buttonRefresh
 			// 
-			this.buttonReFreash.Location = new System.Drawing.Point(64, 208);
-			this.buttonReFreash.Name = "buttonReFreash";
-			this.buttonReFreash.Size = new System.Drawing.Size(72, 22);
-			this.buttonReFreash.TabIndex = 2;
-			this.buttonReFreash.Text = "Refreash";
-			this.buttonReFreash.Click += new System.EventHandler(this.buttonReFreash_Click);
+			this.buttonRefresh.Location = new System.Drawing.Point(64, 208);
+			this.buttonRefresh.Name = "buttonRefresh";
+			this.buttonRefresh.Size = new System.Drawing.Size(72, 22);
+			this.buttonRefresh.TabIndex = 2;
+			this.buttonRefresh.Text = "Refreash";
+			this.buttonRefresh.Click += new System.EventHandler(this.buttonRefresh_Click);
 			// 
 			// buttonExit
 			// 
@@ -119,7 +119,7 @@ namespace FreeChat
 			this.ClientSize = new System.Drawing.Size(292, 240);
 			this.Controls.Add(this.labelState);
 			this.Controls.Add(this.buttonExit);
-			this.Controls.Add(this.buttonReFreash);
+			this.Controls.Add(this.buttonRefresh);
 			this.Controls.Add(this.buttonSave);
 			this.Controls.Add(this.dataGridMemberList);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
@@ -156,9 +156,9 @@ namespace FreeChat
 		}
 
 		/// <summary>
-		/// test the connection of one member and reFreash its state
+		/// test the connection of one member and refresh its state
 		/// </summary>
-		private void ReFreash_Proc()
+		private void Refresh_Proc()
 		{
 			int iLocalIndex =iMemberIndex;
 			mrMemberList.Set();
@@ -187,17 +187,17 @@ namespace FreeChat
 				ShowState("test connection finised...");
 		}
 
-		private void buttonReFreash_Click(object sender, System.EventArgs e)
+		private void buttonRefresh_Click(object sender, System.EventArgs e)
 		{
 			ShowState("test connection, please wait...");
 			for(int i =0;i<dtMemberList.Rows.Count;i++)
 			{
 				mrMemberList.Reset();
 				iMemberIndex = i;
-				thReFreash = new Thread(new ThreadStart(ReFreash_Proc));
-				thReFreash.Priority = ThreadPriority.Lowest;
-				thReFreash.Start();
-				alReFreash.Add(thReFreash);
+				thRefresh = new Thread(new ThreadStart(Refresh_Proc));
+				thRefresh.Priority = ThreadPriority.Lowest;
+				thRefresh.Start();
+				alRefresh.Add(thRefresh);
 				mrMemberList.WaitOne();
 			}
 		}

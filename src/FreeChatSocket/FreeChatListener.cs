@@ -163,7 +163,7 @@ namespace FreeChatSocket
 				return;
 			}
 
-			int iReciveCount = 0;
+			int iReceiveCount = 0;
 			bool bFirstTimeReceive = true;
 			//初始化数据包的MemoryStream
 			MemoryStream msMessageBuffer = new System.IO.MemoryStream();
@@ -172,12 +172,12 @@ namespace FreeChatSocket
 			do
 			{
 				//创建缓冲
-				byte[] byteBuffer2 = new byte[iLoopMaxSize];
+				byte[] byteBuffer = new byte[iLoopMaxSize];
 				//读取数据
 				int iLoopRecvCount;
 				try
 				{
-					iLoopRecvCount = newSocket.Receive( byteBuffer2, 0, iLoopMaxSize, SocketFlags.None );
+					iLoopRecvCount = newSocket.Receive( byteBuffer, 0, iLoopMaxSize, SocketFlags.None );
 				}
 				catch( SocketException )
 				{
@@ -189,7 +189,7 @@ namespace FreeChatSocket
 				if( bFirstTimeReceive )
 				{
 					//把读取的数据包放到FreeChatMessage里
-					pkgRecv.PackedMessage = byteBuffer2;
+					pkgRecv.PackedMessage = byteBuffer;
 					//提取信息头部的域，可以得到整个数据包的长度
 					pkgRecv.GetSubInfo();
 					//得到要读取数据包的总长度
@@ -206,9 +206,9 @@ namespace FreeChatSocket
 					else
 					{
 						//否则，需要循环读取，并添加
-						msMessageBuffer.Write( byteBuffer2, 0, iLoopRecvCount );
+						msMessageBuffer.Write( byteBuffer, 0, iLoopRecvCount );
 						bFirstTimeReceive = false;
-						iReciveCount +=  iLoopRecvCount;
+						iReceiveCount +=  iLoopRecvCount;
 					}
 				}
 				else
@@ -219,10 +219,10 @@ namespace FreeChatSocket
 						newSocket.Close();
 						return;
 					}
-					msMessageBuffer.Write( byteBuffer2, 0, iLoopRecvCount );
-					iReciveCount += iLoopRecvCount;
+					msMessageBuffer.Write( byteBuffer, 0, iLoopRecvCount );
+					iReceiveCount += iLoopRecvCount;
 				}
-			}while( iReciveCount < iTotalPkgSize );
+			}while( iReceiveCount < iTotalPkgSize );
 
 			pkgRecv.PackedMessage = msMessageBuffer.ToArray();
 			newSocket.Close();

@@ -71,7 +71,7 @@ namespace FreeChat.Tests
 
 		public void Dispose()
 		{
-			Form.BeginInvoke(new MethodInvoker(((Button)Form.Controls["buttonEixt"]).PerformClick));
+			Form.BeginInvoke(new MethodInvoker(((Button)Form.Controls["buttonExit"]).PerformClick));
 			Assert.True(thWindow.Join(20000));
 		}
 	}
@@ -183,7 +183,7 @@ namespace FreeChat.Tests
 			Click(Form, Form.Menu.MenuItems[1].MenuItems[2].PerformClick);
 			Form frmMemberList = MemberList();
 			DataTable dtMembers = (DataTable)((DataGrid)frmMemberList.Controls["dataGridMemberList"]).DataSource;
-			Click(frmMemberList, ((Button)frmMemberList.Controls["buttonReFreash"]).PerformClick);
+			Click(frmMemberList, ((Button)frmMemberList.Controls["buttonRefresh"]).PerformClick);
 			Assert.True(FreeChatWindow.WaitFor(delegate { return "Online" == dtMembers.Rows[0]["State"] as string && "Unknown" == dtMembers.Rows[1]["State"] as string; }));
 			Receive("still served " + Guid.NewGuid());
 
@@ -218,7 +218,7 @@ namespace FreeChat.Tests
 				Click(frmMemberList, delegate
 				{
 					dtMembers.Rows[1]["State"] = "";
-					((Button)frmMemberList.Controls["buttonReFreash"]).PerformClick();
+					((Button)frmMemberList.Controls["buttonRefresh"]).PerformClick();
 				});
 				Thread.Sleep(500);
 				Assert.Equal("", dtMembers.Rows[1]["State"]);
