@@ -297,9 +297,9 @@ namespace FreeChat
 			}
 			switch(Msg.Type)
 			{
-				case  0 :
+				case (int) FreeChatMessage.MessageType.ConnectionTester :
 					break;
-				case  1 :
+				case (int) FreeChatMessage.MessageType.TextMessage :
 					Msg.GetRealMessage();
 					RtxtMessageInfo.AppendText(Msg.RemoteName);
 					RtxtMessageInfo.AppendText(":");
@@ -349,7 +349,7 @@ namespace FreeChat
 				FreeChatMessage Msg = new FreeChatMessage();
 				Msg.Message = strMessage;
 				Invoke(new MethodInvoker(RtxtSend.Clear));
-				Msg.Pack(1,strTarget);
+				Msg.Pack((int) FreeChatMessage.MessageType.TextMessage,strTarget);
 				FreeChatSender Sender =new FreeChatSender();
 				Sender.Port = Convert.ToInt32(LoadConfigByName(ConfigIndex.ListenerPort));
 				Sender.SendOK+=new FreeChatSender.SendProc(SendFinished);
@@ -489,10 +489,9 @@ namespace FreeChat
 
 		private void RtxtMessageInfo_LinkClicked(object sender, System.Windows.Forms.LinkClickedEventArgs e)
 		{
-			Process p = new Process();
 			try
 			{
-				p = Process.Start("C:\\Program Files\\Internet Explorer\\IEXPLORE.EXE",QuoteLinkArgument(e.LinkText));
+				Process.Start("C:\\Program Files\\Internet Explorer\\IEXPLORE.EXE",QuoteLinkArgument(e.LinkText));
 			}
 			catch(System.Exception exp)
 			{

@@ -167,7 +167,7 @@ namespace FreeChat
 			Sender.SendOK	+=new FreeChatSender.SendProc(TestConnectSuccess);
 			Sender.SendError+=new FreeChatSender.SendProc(TestConnectError);
 			FreeChatMessage	Msg=new FreeChatMessage();
-			Msg.Pack(0,dtMemberList.Rows[iLocalIndex]["Address"].ToString());
+			Msg.Pack((int) FreeChatMessage.MessageType.ConnectionTester,dtMemberList.Rows[iLocalIndex]["Address"].ToString());
 			if(Sender.Send(Msg) == -1 )
 					Invoke(new StateProc(SetState), new object[]{iLocalIndex, "Unknown"});
 			else

@@ -140,16 +140,14 @@ namespace FreeChat
 					if(PackedMessage.Length < iByteLengthOfMessageType + iByteLengthOfRemoteName) return -1;
 					byte[] bytRemoteName2 = new byte[iByteLengthOfRemoteName];
 					Array.Copy(PackedMessage, iByteLengthOfMessageType, bytRemoteName2, 0, iByteLengthOfRemoteName);
-					string strRemoteName2 = UTF8Encoding.UTF8.GetString(bytRemoteName2).TrimEnd('\0');
-					this.strRemoteName = strRemoteName2;
+					this.strRemoteName = UTF8Encoding.UTF8.GetString(bytRemoteName2).TrimEnd('\0');
 					break;
 					// text message
 				case (int) MessageType.TextMessage:
 					if(PackedMessage.Length < iByteLengthOfMessageType + iByteLengthOfRemoteName + iByteLengthOfMessageLength) return -1;
 					byte[] bytRemoteName = new byte[iByteLengthOfRemoteName];
 					Array.Copy(PackedMessage, iByteLengthOfMessageType, bytRemoteName, 0, iByteLengthOfRemoteName);
-					string strRemoteName = UTF8Encoding.UTF8.GetString(bytRemoteName).TrimEnd('\0');
-					this.strRemoteName = strRemoteName;
+					this.strRemoteName = UTF8Encoding.UTF8.GetString(bytRemoteName).TrimEnd('\0');
 
 					// extract message length
 					byte[] bytLengthField = new byte[iByteLengthOfMessageLength];
@@ -185,9 +183,7 @@ namespace FreeChat
 		/// <returns>0 if there is a text message waiting</returns>
 		public int GetRealMessage()
 		{
-			int iMessageType = iType;
-
-			switch(iMessageType)
+			switch(iType)
 			{
 				case (int) MessageType.TextMessage:
 					if(PackedMessage == null) return -1;

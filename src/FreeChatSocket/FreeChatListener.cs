@@ -151,7 +151,7 @@ namespace FreeChatSocket
 			//被监听的Socket
 			Socket oldSocket = (Socket)sockConnection.AsyncState;
 			//创建一个新的Socket用于与数据发送端进行交互
-			Socket newSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			Socket newSocket;
 			//等待连接
 			try
 			{
@@ -166,7 +166,7 @@ namespace FreeChatSocket
 			int iReceiveCount = 0;
 			bool bFirstTimeReceive = true;
 			//初始化数据包的MemoryStream
-			MemoryStream msMessageBuffer = new System.IO.MemoryStream();
+			MemoryStream msMessageBuffer = new MemoryStream();
 			//要读取的总数据量
 			int iTotalPkgSize = 0;
 			do
