@@ -37,14 +37,14 @@ namespace FreeChat.Tests
 		}
 
 		/// <summary>
-		/// run a job and give the last exception that went unhandled meanwhile on another thread
+		/// run Proc and give the last exception that went unhandled meanwhile on another thread
 		/// </summary>
-		public static Exception Unhandled(ThreadStart Job)
+		public static Exception Unhandled(ThreadStart Proc)
 		{
 			Exception expThrown = null;
 			UnhandledExceptionEventHandler OnUnhandled = delegate(object sender, UnhandledExceptionEventArgs e) { expThrown = (Exception)e.ExceptionObject; };
 			AppDomain.CurrentDomain.UnhandledException += OnUnhandled;
-			Job();
+			Proc();
 			AppDomain.CurrentDomain.UnhandledException -= OnUnhandled;
 			return expThrown;
 		}

@@ -77,7 +77,7 @@ namespace FreeChat.Tests
 	}
 
 	/// <summary>
-	/// The jobs of the main window and the member list
+	/// What the main window and the member list do
 	/// </summary>
 	public class FreeChatMainFormTests : IClassFixture<FreeChatWindow>
 	{
