@@ -49,14 +49,6 @@ namespace FreeChat.Tests
 			return expThrown;
 		}
 
-		private static byte[] Packed(string strText)
-		{
-			FreeChatMessage Msg = new FreeChatMessage();
-			Msg.Message = strText;
-			Msg.Pack((int)FreeChatMessage.MessageType.TextMessage, Dns.GetHostName());
-			return Msg.PackedMessage;
-		}
-
 		private static string RandomText(int iSeed)
 		{
 			Random rnd = new Random(iSeed);
@@ -139,7 +131,7 @@ namespace FreeChat.Tests
 		public void InterleavedLongMessagesArriveWhole()
 		{
 			FreeChatListener Listener = Run(9615, 64);
-			byte[] btFirst = Packed(RandomText(1));
+			byte[] btFirst = FreeChatMessageTests.PackedText(RandomText(1), Dns.GetHostName());
 			Socket sockFirst = Connect(9615, btFirst, 100);
 			Thread.Sleep(500);
 			Assert.Equal(RandomText(2), SendAndReceive(9615, RandomText(2)));
@@ -153,7 +145,7 @@ namespace FreeChat.Tests
 		public void ListenerLetsEachConnectionGo()
 		{
 			FreeChatListener Listener = Run(9616, 64);
-			byte[] btShort = Packed("hi"), btLong = Packed(RandomText(3));
+			byte[] btShort = FreeChatMessageTests.PackedText("hi", Dns.GetHostName()), btLong = FreeChatMessageTests.PackedText(RandomText(3), Dns.GetHostName());
 			AssertClosedByListener(Connect(9616, btShort, btShort.Length));
 			Assert.Equal("hi", Received());
 			AssertClosedByListener(Connect(9616, btLong, btLong.Length));
@@ -176,7 +168,7 @@ namespace FreeChat.Tests
 			try
 			{
 				Assert.True(FreeChatWindow.WaitFor(delegate { return Send(9527, FreeChatMessage.MessageType.ConnectionTester, null) == 0; }));
-				Socket sockReset = Connect(9527, Packed(RandomText(4)), 1500);
+				Socket sockReset = Connect(9527, FreeChatMessageTests.PackedText(RandomText(4), Dns.GetHostName()), 1500);
 				Thread.Sleep(500);
 				sockReset.LingerState = new LingerOption(true, 0);
 				sockReset.Close();

@@ -17,18 +17,18 @@ namespace FreeChat.Tests
 			return Msg;
 		}
 
-		private static byte[] PackedText(string strText)
+		public static byte[] PackedText(string strText, string strRemoteName)
 		{
 			FreeChatMessage Msg = new FreeChatMessage();
 			Msg.Message = strText;
-			Assert.Equal(Msg.Pack((int)FreeChatMessage.MessageType.TextMessage, "peer"), Msg.PackedMessage.Length);
+			Assert.Equal(Msg.Pack((int)FreeChatMessage.MessageType.TextMessage, strRemoteName), Msg.PackedMessage.Length);
 			return Msg.PackedMessage;
 		}
 
 		[Fact]
 		public void PackedTextComesBackWhole()
 		{
-			FreeChatMessage Msg = Received(PackedText("hello, 你好"));
+			FreeChatMessage Msg = Received(PackedText("hello, 你好", "peer"));
 			Assert.Equal(0, Msg.GetSubInfo());
 			Assert.Equal((int)FreeChatMessage.MessageType.TextMessage, Msg.Type);
 			Assert.Equal("peer", Msg.RemoteName);
@@ -39,7 +39,7 @@ namespace FreeChat.Tests
 		[Fact]
 		public void FirstChunkGivesTheWholeLengthButNoMessage()
 		{
-			byte[] btPacket = PackedText(new string('x', 500) + Guid.NewGuid());
+			byte[] btPacket = PackedText(new string('x', 500) + Guid.NewGuid(), "peer");
 			byte[] btChunk = new byte[40];
 			Array.Copy(btPacket, btChunk, btChunk.Length);
 			FreeChatMessage Msg = Received(btChunk);
@@ -60,7 +60,7 @@ namespace FreeChat.Tests
 			Assert.Equal(-1, Received(Encoding.UTF8.GetBytes("1\0peer")).GetSubInfo());
 			foreach(string strLength in new string[]{"-5", "ab"})
 			{
-				byte[] btPacket = PackedText("hello");
+				byte[] btPacket = PackedText("hello", "peer");
 				Array.Clear(btPacket, 22, 10);
 				Encoding.UTF8.GetBytes(strLength).CopyTo(btPacket, 22);
 				Assert.Equal(-1, Received(btPacket).GetSubInfo());
@@ -68,7 +68,7 @@ namespace FreeChat.Tests
 
 			// a compressed text cut short, its length field telling what is left, gives no text
 			byte[] btCut = new byte[42];
-			Array.Copy(PackedText(new string('x', 500) + Guid.NewGuid()), btCut, btCut.Length);
+			Array.Copy(PackedText(new string('x', 500) + Guid.NewGuid(), "peer"), btCut, btCut.Length);
 			Array.Clear(btCut, 22, 10);
 			Encoding.UTF8.GetBytes("10").CopyTo(btCut, 22);
 			Msg = Received(btCut);
